@@ -1,0 +1,54 @@
+using System.Windows;
+using System.Windows.Controls;
+using ED2KHashTool.WpfApp.ViewModels.Pages;
+
+namespace ED2KHashTool.WpfApp.Views.Pages;
+
+/// <summary>
+/// 日志页。
+/// 负责实时展示系统操作与运行日志。
+/// </summary>
+public partial class LogPage : Page
+{
+    /// <summary>
+    /// 当前页面绑定的日志页状态对象。
+    /// </summary>
+    private readonly LogPageViewModel _viewModel;
+
+    /// <summary>
+    /// 当前页面关联的日志页状态对象。
+    /// 并将滚动请求转发到日志输出框。
+    /// </summary>
+    public LogPage()
+    {
+        InitializeComponent();
+        _viewModel = new LogPageViewModel();
+        DataContext = _viewModel;
+        _viewModel.ScrollToLatestRequested += OnScrollToLatestRequested;
+        Unloaded += OnUnloaded;
+    }
+
+    /// <summary>
+    /// 页面卸载时解除事件绑定并释放日志页视图状态对象。
+    /// </summary>
+    private void OnUnloaded(object sender, RoutedEventArgs e)
+    {
+        // Detached before Dispose so no scroll request reaches this page afterwards.
+        _viewModel.ScrollToLatestRequested -= OnScrollToLatestRequested;
+        _viewModel.Dispose();
+    }
+
+    /// <summary>
+    /// 日志输出框滚动到最新位置。
+    /// </summary>
+    private void OnScrollToLatestRequested(object? sender, EventArgs e)
+    {
+        // An empty log has nothing to scroll to.
+        if (string.IsNullOrEmpty(LogTextBox.Text))
+        {
+            return;
+        }
+
+        LogTextBox.ScrollToEnd();
+    }
+}
