@@ -63,8 +63,8 @@ public sealed class FileIngressQueueManager
 
                 var candidate = new FileIngressCandidate(
                     FilePath: path,
-                    FileName: info.Name,
-                    FileSizeBytes: info.Length,
+                    DisplayName: info.Name,
+                    FileSize: info.Length,
                     SourceLastWriteUtc: info.LastWriteTimeUtc);
 
                 buffer.Add(candidate);
