@@ -34,14 +34,14 @@ public sealed class ResourceImportWorkflowService
             // The dialog is prefilled with the cleaned links one per line; the user may edit them,
             // so the dialog's sources are what get imported.
             var dialog = new ResourceImportDialog(
-                initialBoardName: string.Empty,
-                initialSubsetName: string.Empty,
-                initialTags: string.Empty,
-                initialNote: string.Empty,
-                initialMarkAsFavorite: false,
+                boardName: string.Empty,
+                subsetName: string.Empty,
+                tags: string.Empty,
+                note: string.Empty,
+                markAsFavorite: false,
                 boards: boards,
                 subsets: subsets,
-                initialText: string.Join(Environment.NewLine, normalizedLinks))
+                initialContent: string.Join(Environment.NewLine, normalizedLinks))
             {
                 Owner = Application.Current?.MainWindow
             };

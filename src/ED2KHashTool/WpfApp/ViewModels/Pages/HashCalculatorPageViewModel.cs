@@ -498,7 +498,7 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
         {
             try
             {
-                _ = _hashMutationService.AppendMarker(item.FilePath, settings.HashPayloadByte, settings.HashPayloadLength);
+                _hashMutationService.AppendMarker(item.FilePath, settings.HashPayloadByte, settings.HashPayloadLength);
                 item.ResetForRecalculation("已修改");
                 successCount++;
             }
@@ -671,10 +671,10 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
 
             AutoExportResult exportResult = _autoExportService.TryAutoExport(GetAllFilesSnapshot(), settings);
             AutoShutdownResult shutdownResult = await _autoShutdownService.ExecuteAsync(
-                calculationSucceeded: true,
+                enabled: true,
                 successCount,
                 failureCount,
-                exportAttempted: !exportResult.Succeeded && !exportResult.Cancelled && !string.IsNullOrWhiteSpace(exportResult.Message),
+                autoExportFailed: !exportResult.Succeeded && !exportResult.Cancelled && !string.IsNullOrWhiteSpace(exportResult.Message),
                 exportResult.Message,
                 settings);
 
@@ -1075,8 +1075,8 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
 
         string? message = await _resourceImportWorkflowService.ImportLinksWithDialogAsync(
             links,
-            defaultLibraryName: "计算结果",
-            source: "计算页面");
+            sourceName: "计算结果",
+            callerTitle: "计算页面");
         if (string.IsNullOrWhiteSpace(message))
         {
             return;
