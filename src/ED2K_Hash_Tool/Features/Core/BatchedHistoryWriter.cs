@@ -131,8 +131,15 @@ public sealed class BatchedHistoryWriter {
             return;
         }
 
-        // With nothing buffered the post-flush action still runs, here outside the flush gate, so
-        // FlushAsync still does its follow-up when the worker has already written everything.
+        // With nothing buffered FlushAsync still waits for a batch the worker may be writing, so it
+        // never returns before that batch is committed.
+        if (runPostFlushAction) {
+            await _flushGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            _flushGate.Release();
+        }
+
+        // The post-flush action still runs, here outside the flush gate, so FlushAsync still does
+        // its follow-up when the worker has already written everything.
         if (runPostFlushAction && _postFlushAction is not null) {
             await _postFlushAction(cancellationToken).ConfigureAwait(false);
         }
