@@ -2,7 +2,7 @@ using ED2KHashTool.WpfApp.Services;
 
 namespace ED2KHashTool.WpfApp.Tests;
 
-[Collection("Data/appsettings.json")]
+[Collection("Data folder")]
 public sealed class ApplicationLogServiceTests
 {
     [Fact]

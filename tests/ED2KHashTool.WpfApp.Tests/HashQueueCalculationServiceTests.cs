@@ -4,7 +4,7 @@ using ED2KHashTool.WpfApp.Services;
 
 namespace ED2KHashTool.WpfApp.Tests;
 
-[Collection("Data/appsettings.json")]
+[Collection("Data folder")]
 public sealed class HashQueueCalculationServiceTests : IDisposable
 {
     private readonly string _directory = Directory.CreateTempSubdirectory().FullName;

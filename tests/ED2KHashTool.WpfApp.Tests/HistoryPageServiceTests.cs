@@ -2,7 +2,7 @@ using ED2KHashTool.WpfApp.Services;
 
 namespace ED2KHashTool.WpfApp.Tests;
 
-[Collection("AppData")]
+[Collection("Data folder")]
 public sealed class HistoryPageServiceTests
 {
     private const long MegaByte = 1024L * 1024L;

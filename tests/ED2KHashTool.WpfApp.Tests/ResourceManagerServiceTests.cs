@@ -8,7 +8,7 @@ namespace ED2KHashTool.WpfApp.Tests;
 /// The service keeps its database at Data/resources.db under the test's folder, so every test
 /// starts and ends without that file.
 /// </summary>
-[Collection("AppData")]
+[Collection("Data folder")]
 public sealed class ResourceManagerServiceTests : IDisposable
 {
     private const string HashA = "0123456789ABCDEF0123456789ABCDEF";
