@@ -55,12 +55,14 @@ public sealed class CalculationAutoExportService
         }
     }
 
+    public AutoExportResult TryManualExport(IReadOnlyCollection<HashQueueCoreItem> items, HashCalculationSettingsSnapshot settings)
+        => TryManualExport(BuildExportRows(items), settings);
+
     /// <summary>
     /// 弹出手动导出对话框并按当前格式写入用户选定的文件。
     /// </summary>
-    public AutoExportResult TryManualExport(IReadOnlyCollection<HashQueueCoreItem> items, HashCalculationSettingsSnapshot settings)
+    public AutoExportResult TryManualExport(ExportRowData[] exportRows, HashCalculationSettingsSnapshot settings)
     {
-        ExportRowData[] exportRows = BuildExportRows(items);
         if (exportRows.Length == 0)
         {
             return new AutoExportResult(false, false, "当前没有可导出的结果。", null);

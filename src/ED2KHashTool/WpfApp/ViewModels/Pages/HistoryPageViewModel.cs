@@ -1,11 +1,9 @@
 using System.Diagnostics.CodeAnalysis;
-using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ED2K_Hash_Tool.Features.Core;
 using ED2KHashTool.WpfApp.Models;
 using ED2KHashTool.WpfApp.Services;
-using Microsoft.Win32;
 
 namespace ED2KHashTool.WpfApp.ViewModels.Pages;
 
@@ -23,6 +21,8 @@ public sealed partial class HistoryPageViewModel : ObservableObject
     private readonly ApplicationLogService _logService = ApplicationLogService.Instance;
     private readonly ResourceImportWorkflowService _resourceImportWorkflowService = new();
     private readonly ShellLaunchService _shellLaunchService = new();
+    private readonly CalculationAutoExportService _exportService = new();
+    private readonly HashCalculationSettingsProvider _settingsProvider = new();
     private IReadOnlyList<HistoryItem> _items = [];
     private int[] _selectedRowIndexes = [];
 
@@ -91,9 +91,9 @@ public sealed partial class HistoryPageViewModel : ObservableObject
     /// </summary>
     public int HistoryRowCount => _items.Count;
 
-    public bool CanCopySelectedHistoryLinks => GetSelectedItems().Any(item => !string.IsNullOrWhiteSpace(item.Ed2kLink));
+    public bool CanCopySelectedHistoryLinks => GetSelectedTexts(item => item.Ed2kLink).Length > 0;
 
-    public bool CanCopySelectedHistoryPaths => GetSelectedItems().Any(item => !string.IsNullOrWhiteSpace(item.FilePath));
+    public bool CanCopySelectedHistoryPaths => GetSelectedTexts(item => item.FilePath).Length > 0;
 
     public bool CanOpenSelectedHistoryFolders => _selectedRowIndexes.Length > 0;
 
@@ -234,42 +234,12 @@ public sealed partial class HistoryPageViewModel : ObservableObject
     /// <summary>
     /// 复制选中记录的 ED2K 链接，每行一条。
     /// </summary>
-    public void CopySelectedHistoryLinks()
-    {
-        string[] links = GetSelectedItems()
-            .Select(item => item.Ed2kLink)
-            .Where(link => !string.IsNullOrWhiteSpace(link))
-            .ToArray();
-        if (links.Length == 0)
-        {
-            return;
-        }
-
-        System.Windows.Clipboard.SetText(string.Join(Environment.NewLine, links));
-        string message = $"已复制 {links.Length} 条 ED2K 链接。";
-        _logService.Append("信息", message);
-        AppSnackbarService.Instance.ShowSuccess("复制完成", message);
-    }
+    public void CopySelectedHistoryLinks() => CopySelected(GetSelectedTexts(item => item.Ed2kLink), " ED2K 链接");
 
     /// <summary>
     /// 复制选中记录的文件路径，每行一条。
     /// </summary>
-    public void CopySelectedHistoryPaths()
-    {
-        string[] paths = GetSelectedItems()
-            .Select(item => item.FilePath)
-            .Where(path => !string.IsNullOrWhiteSpace(path))
-            .ToArray();
-        if (paths.Length == 0)
-        {
-            return;
-        }
-
-        System.Windows.Clipboard.SetText(string.Join(Environment.NewLine, paths));
-        string message = $"已复制 {paths.Length} 条文件路径。";
-        _logService.Append("信息", message);
-        AppSnackbarService.Instance.ShowSuccess("复制完成", message);
-    }
+    public void CopySelectedHistoryPaths() => CopySelected(GetSelectedTexts(item => item.FilePath), "文件路径");
 
     /// <summary>
     /// 打开选中记录的原文件所在文件夹。
@@ -283,7 +253,7 @@ public sealed partial class HistoryPageViewModel : ObservableObject
     }
 
     /// <summary>
-    /// 弹出保存对话框，把选中记录导出为 TXT 或 CSV。
+    /// 弹出保存对话框，把选中记录导出为 TXT 或 CSV（与计算页的手动导出相同）。
     /// </summary>
     public void ExportSelectedHistory()
     {
@@ -305,53 +275,23 @@ public sealed partial class HistoryPageViewModel : ObservableObject
             return;
         }
 
-        AppSettings settings = _settingsService.Load();
-        // The saved format only picks the dialog's default; the extension chosen in the dialog
-        // decides what is written.
-        bool csvByDefault = string.Equals(settings.AutoExportFormat?.Trim(), "CSV", StringComparison.OrdinalIgnoreCase);
-        SaveFileDialog dialog = new()
-        {
-            Title = "导出选中记录",
-            Filter = "文本文件 (*.txt)|*.txt|CSV 文件 (*.csv)|*.csv",
-            FileName = $"ED2K_{DateTime.Now:yyyyMMdd_HHmmss}.{(csvByDefault ? "csv" : "txt")}",
-            DefaultExt = csvByDefault ? ".csv" : ".txt",
-            AddExtension = true,
-            OverwritePrompt = true,
-            FilterIndex = csvByDefault ? 2 : 1
-        };
-
-        if (dialog.ShowDialog() != true)
+        AutoExportResult result = _exportService.TryManualExport(rows, _settingsProvider.Load());
+        // A cancelled save dialog stays silent.
+        if (result.Cancelled)
         {
             return;
         }
 
-        string message;
-        try
+        if (result.Succeeded)
         {
-            if (Path.GetExtension(dialog.FileName).Equals(".csv", StringComparison.OrdinalIgnoreCase))
-            {
-                ExportFileWriter.WriteCsv(dialog.FileName, rows, settings.CsvExportProfile ?? new CsvExportProfile());
-            }
-            else
-            {
-                // TXT holds only links, so rows without one are left out.
-                string[] links = rows
-                    .Where(row => !string.IsNullOrWhiteSpace(row.Ed2kLink))
-                    .Select(row => row.Ed2kLink)
-                    .ToArray();
-                ExportFileWriter.WriteTxt(dialog.FileName, links);
-            }
-
-            message = $"导出成功: {dialog.FileName}";
-            AppSnackbarService.Instance.ShowSuccess("导出完成", message);
+            AppSnackbarService.Instance.ShowSuccess("导出完成", result.Message);
         }
-        catch (Exception ex)
+        else
         {
-            message = $"导出失败: {FailureReasonFormatter.GetExportReason(ex)}";
-            AppSnackbarService.Instance.ShowError("导出失败", message);
+            AppSnackbarService.Instance.ShowError("导出失败", result.Message);
         }
 
-        _logService.AppendSystem(message);
+        _logService.AppendSystem(result.Message);
     }
 
     /// <summary>
@@ -359,10 +299,7 @@ public sealed partial class HistoryPageViewModel : ObservableObject
     /// </summary>
     public async Task AddSelectedHistoryToResourceLibraryAsync()
     {
-        string[] links = GetSelectedItems()
-            .Select(item => item.Ed2kLink)
-            .Where(link => !string.IsNullOrWhiteSpace(link))
-            .ToArray();
+        string[] links = GetSelectedTexts(item => item.Ed2kLink);
         if (links.Length == 0)
         {
             return;
@@ -398,6 +335,27 @@ public sealed partial class HistoryPageViewModel : ObservableObject
             .Where(index => index >= 0 && index < _items.Count)
             .Select(index => _items[index])
             .ToArray();
+    }
+
+    private string[] GetSelectedTexts(Func<HistoryItem, string> select)
+    {
+        return GetSelectedItems()
+            .Select(select)
+            .Where(text => !string.IsNullOrWhiteSpace(text))
+            .ToArray();
+    }
+
+    private void CopySelected(string[] lines, string kind)
+    {
+        if (lines.Length == 0)
+        {
+            return;
+        }
+
+        System.Windows.Clipboard.SetText(string.Join(Environment.NewLine, lines));
+        string message = $"已复制 {lines.Length} 条{kind}。";
+        _logService.Append("信息", message);
+        AppSnackbarService.Instance.ShowSuccess("复制完成", message);
     }
 
     private void NotifySelectionStateChanged()
