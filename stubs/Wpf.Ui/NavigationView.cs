@@ -114,7 +114,6 @@ public class NavigationView : ContentControl
         => _pane.Width = IsPaneOpen ? OpenPaneLength : CompactPaneLength;
 }
 
-[ContentProperty(nameof(Content))]
 public class NavigationViewItem : System.Windows.Controls.Button
 {
     private static readonly ControlTemplate ItemTemplate = (ControlTemplate)XamlReader.Parse(
