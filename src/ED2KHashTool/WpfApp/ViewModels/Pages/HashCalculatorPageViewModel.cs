@@ -120,11 +120,15 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
         NotifyQueueSelectionInvalidated();
         NotifyStateChanged();
 
-        // Only the timers that still have work are restarted.
-        if (Volatile.Read(ref _pendingIngressItemCount) > 0 ||
-            Volatile.Read(ref _ingressAppendWorkerRunning) > 0)
+        // Only the timers that still have work are restarted. An import that ended while the page
+        // was hidden had its flush requests dropped, so its state and summary are settled here.
+        if (IsImporting)
         {
-            EnsureIngressUiFlushRunning();
+            HandleIngressPipelineProgressChanged();
+        }
+        else
+        {
+            EnsureIngressUiFlushRunningIfNeeded();
         }
 
         if (!_pendingCalculationRowUpdates.IsEmpty)
@@ -500,6 +504,7 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
             {
                 _hashMutationService.AppendMarker(item.FilePath, settings.HashPayloadByte, settings.HashPayloadLength);
                 item.ResetForRecalculation("已修改");
+                RefreshFileState(item);
                 successCount++;
             }
             catch
@@ -533,6 +538,7 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
                 if (_hashMutationService.TryRestoreMarker(item.FilePath, out _))
                 {
                     item.ResetForRecalculation("已还原");
+                    RefreshFileState(item);
                     successCount++;
                 }
                 else
@@ -1370,8 +1376,10 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
     private void FlushAllPendingCalculationUiUpdates()
     {
         // This drains everything left, up to 512 rows per pass, so final row states reach the grid
-        // before IsCalculating turns false.
-        while (!_pendingCalculationRowUpdates.IsEmpty || Volatile.Read(ref _pendingCalculationMetricsRefresh) == 1)
+        // before IsCalculating turns false. While the page is hidden the rows stay queued for
+        // SetPageActive(true).
+        while (_isPageActive &&
+               (!_pendingCalculationRowUpdates.IsEmpty || Volatile.Read(ref _pendingCalculationMetricsRefresh) == 1))
         {
             FlushPendingCalculationUiUpdates();
         }
@@ -1652,6 +1660,14 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
         return summary;
     }
 
+    private static void RefreshFileState(HashQueueCoreItem item)
+    {
+        // The changed file is looked up in history by its new size and write time.
+        FileInfo fileInfo = new(item.FilePath);
+        item.FileSize = fileInfo.Length;
+        item.SourceLastWriteUtc = fileInfo.LastWriteTimeUtc;
+    }
+
     private static string BuildHashMutationSummary(string actionName, int successCount, int failureCount)
     {
         return $"{actionName}完成: 成功 {successCount} 个，失败 {failureCount} 个。";
@@ -1682,8 +1698,9 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
                     continue;
                 }
 
-                // Queued items that never ran are marked cancelled too. Items with a result, and
-                // failed items (status text starting with "失败"), keep their state.
+                // Queued items that never ran are marked cancelled too, and lose the reservation
+                // their batch took. Items with a result, and failed items (status text starting
+                // with "失败"), keep their state.
                 // BuildCancellationSummary counts exactly this cancelled status text.
                 if (!item.HasResult && !item.StatusText.StartsWith("失败", StringComparison.Ordinal))
                 {
@@ -1691,6 +1708,7 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
                     item.ProgressText = "已取消";
                     item.ElapsedMilliseconds = null;
                     item.CompletedAt = DateTime.Now;
+                    item.ResetCalculationReservation();
                 }
             }
         }
