@@ -28,16 +28,20 @@ public sealed class ResourceManagerServiceTests : IDisposable
     [Fact]
     public async Task Import_CountsImportedDuplicateAndInvalid_AndCreatesBoardAndSubset()
     {
-        // Link 3 repeats link 1 with a lower-case hash; link 4 has link 1's hash but another size.
+        // Link 3 repeats link 1 with a lower-case hash; link 4 has link 1's hash but another size;
+        // link 5 has parts after the hash.
+        var withParts = $"ed2k://|file|c.bin|300|{HashB}|h=ABCDEFGHIJKLMNOPQRSTUVWXYZ234567|p={HashA}:{HashB}|/";
         var text = $"{Link("a.mkv", 100, HashA)} {Link("b.mp4", 200, HashB)}\n"
                    + $"{Link("a copy.mkv", 100, HashA.ToLowerInvariant())}\r\n"
                    + "not a link\n"
                    + "   \n"
-                   + Link("a.mkv", 101, HashA);
+                   + Link("a.mkv", 101, HashA) + "\n"
+                   + withParts;
 
         var result = await ImportAsync(text, "Movies", "2024");
 
-        Assert.Equal((3, 1, 1), (result.ImportedCount, result.DuplicateCount, result.InvalidCount));
+        Assert.Equal((4, 1, 1), (result.ImportedCount, result.DuplicateCount, result.InvalidCount));
+        Assert.Contains(await _service.ListResourcesAsync(), resource => resource.Ed2kLink == withParts && resource.FileSizeBytes == 300);
         var board = Assert.Single(await _service.ListBoardsAsync());
         Assert.Equal("Movies", board.Name);
         var subset = Assert.Single(await _service.ListSubsetsAsync());

@@ -12,9 +12,10 @@ namespace ED2KHashTool.WpfApp.Services;
 /// </summary>
 public sealed class ResourceManagerService
 {
-    // Matches ed2k://|file|name|size|hash|/ ; a line may hold several links.
+    // Matches ed2k://|file|name|size|hash|/ , with any parts such as h=… or p=… between the hash
+    // and the closing /; a line may hold several links.
     private static readonly Regex LinkRegex = new(
-        @"ed2k://\|file\|(?<name>[^|\r\n]+)\|(?<size>\d{1,18})\|(?<hash>[0-9a-f]{32})\|/",
+        @"ed2k://\|file\|(?<name>[^|\r\n]+)\|(?<size>\d{1,18})\|(?<hash>[0-9a-f]{32})\|(?:[^|\s/][^|\s]*\|)*/",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
     private const string SelectResources =
