@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Markup;
 
 namespace Wpf.Ui.Controls;
@@ -101,6 +102,9 @@ public class NavigationView : ContentControl
             if (item is NavigationViewItem navigationItem)
             {
                 navigationItem.Owner = this;
+                // The plain Button style sets its own foreground; the items follow the pane's, as
+                // the library's items follow its theme.
+                navigationItem.SetBinding(ForegroundProperty, new Binding(nameof(Foreground)) { Source = this });
             }
 
             if (item is UIElement element)
