@@ -7,7 +7,7 @@ namespace ED2KHashTool.WpfApp.Services;
 /// <summary>
 /// 持有单次计算过程中的历史库和批量写入器，避免页面直接管理数据库生命周期。
 /// </summary>
-public sealed class CalculationHistorySession
+public sealed class CalculationHistorySession : IDisposable
 {
     private readonly HistoryRepository _historyRepository;
     private readonly HashCalculationSettingsSnapshot _settings;
@@ -57,6 +57,14 @@ public sealed class CalculationHistorySession
         }
 
         await _historyWriter.EnqueueAsync(record, cancellationToken);
+    }
+
+    /// <summary>
+    /// 结束会话时停止批量写入器的后台 worker；尚未落盘的记录先写入。
+    /// </summary>
+    public void Dispose()
+    {
+        _historyWriter?.Dispose();
     }
 
     /// <summary>

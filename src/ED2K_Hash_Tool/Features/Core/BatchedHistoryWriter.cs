@@ -11,7 +11,7 @@ namespace ED2K_Hash_Tool.Features.Core;
 /// 调整 flush 时机、时间窗口或批次边界时，先确认是否仍然保证：
 /// 1. 计算过程中的记录读取不会长期停留在残留状态；
 /// 2. 批次完成时不会因为延迟刷盘而让数据残留。</remarks>
-public sealed class BatchedHistoryWriter {
+public sealed class BatchedHistoryWriter : IDisposable {
     private const int BackgroundFlushIntervalMs = 500;
     private readonly HistoryRepository _repository;
     private readonly Func<CancellationToken, Task>? _postFlushAction;
@@ -29,7 +29,7 @@ public sealed class BatchedHistoryWriter {
         // A batch size of zero or less is raised to 1, so then every enqueue signals the worker.
         _batchSize = Math.Max(1, batchSize);
         _buffer = new List<HistoryRecordWriteItem>(_batchSize);
-        // The worker runs for the writer's whole lifetime. It is the only caller that flushes
+        // The worker runs until the writer is disposed. It is the only caller that flushes
         // without the post-flush action.
         _backgroundWorkerTask = Task.Run(ProcessBackgroundFlushLoopAsync);
     }
@@ -87,6 +87,13 @@ public sealed class BatchedHistoryWriter {
         await FlushPendingBufferAsync(cancellationToken, runPostFlushAction: true).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// 停止后台 worker；缓冲区里剩下的记录由 worker 写入后再退出。
+    /// </summary>
+    public void Dispose() {
+        _backgroundWorkerCancellationTokenSource.Cancel();
+    }
+
     public void Clear() {
         lock (_sync) {
             _buffer.Clear();
@@ -105,43 +112,53 @@ public sealed class BatchedHistoryWriter {
                 // batch therefore waits about half a second at most before it is written.
                 await _backgroundSignal.WaitAsync(BackgroundFlushIntervalMs, _backgroundWorkerCancellationTokenSource.Token)
                     .ConfigureAwait(false);
-                await FlushPendingBufferAsync(
-                    _backgroundWorkerCancellationTokenSource.Token,
-                    runPostFlushAction: false).ConfigureAwait(false);
+                try {
+                    await FlushPendingBufferAsync(
+                        _backgroundWorkerCancellationTokenSource.Token,
+                        runPostFlushAction: false).ConfigureAwait(false);
+                }
+                catch (Exception exception) when (exception is not OperationCanceledException) {
+                    // A failed write stays buffered for the next flush, and the loop goes on.
+                }
             }
         }
         catch (OperationCanceledException) {
         }
+
+        // Records still buffered when the writer is disposed are written before the worker ends.
+        await FlushPendingBufferAsync(CancellationToken.None, runPostFlushAction: false).ConfigureAwait(false);
     }
 
     private async Task FlushPendingBufferAsync(CancellationToken cancellationToken, bool runPostFlushAction) {
-        List<HistoryRecordWriteItem>? batch = null;
-        lock (_sync) {
-            if (_buffer.Count > 0) {
-                // The filled list is handed off and replaced under the lock, so enqueues can
-                // continue while the database write runs outside it. If enqueues outpaced the
-                // worker, e.g. 80 items with batch size 50, the new list starts with capacity 80.
-                batch = _buffer;
-                _buffer = new List<HistoryRecordWriteItem>(Math.Max(_batchSize, batch.Count));
+        // 后台批量线程和窗口关闭收口都可能触发 FlushAsync。
+        // 这里用写入门闸把“取出缓冲区 + 最终提交”串行化，避免两个调用同时复用底层连接，
+        // 也让缓冲区为空的 FlushAsync 等到 worker 已取走的批次提交后才返回。
+        await _flushGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try {
+            List<HistoryRecordWriteItem>? batch = null;
+            lock (_sync) {
+                if (_buffer.Count > 0) {
+                    // The filled list is handed off and replaced under the lock, so enqueues can
+                    // continue while the database write runs outside it. If enqueues outpaced the
+                    // worker, e.g. 80 items with batch size 50, the new list starts with capacity 80.
+                    batch = _buffer;
+                    _buffer = new List<HistoryRecordWriteItem>(Math.Max(_batchSize, batch.Count));
+                }
+            }
+
+            if (batch is not null) {
+                await FlushBatchAsync(batch, cancellationToken, runPostFlushAction).ConfigureAwait(false);
+                return;
+            }
+
+            // With nothing buffered the post-flush action still runs, so FlushAsync still does its
+            // follow-up when the worker has already written everything.
+            if (runPostFlushAction && _postFlushAction is not null) {
+                await _postFlushAction(cancellationToken).ConfigureAwait(false);
             }
         }
-
-        if (batch is not null) {
-            await FlushBatchAsync(batch, cancellationToken, runPostFlushAction).ConfigureAwait(false);
-            return;
-        }
-
-        // With nothing buffered FlushAsync still waits for a batch the worker may be writing, so it
-        // never returns before that batch is committed.
-        if (runPostFlushAction) {
-            await _flushGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        finally {
             _flushGate.Release();
-        }
-
-        // The post-flush action still runs, here outside the flush gate, so FlushAsync still does
-        // its follow-up when the worker has already written everything.
-        if (runPostFlushAction && _postFlushAction is not null) {
-            await _postFlushAction(cancellationToken).ConfigureAwait(false);
         }
     }
 
@@ -153,18 +170,21 @@ public sealed class BatchedHistoryWriter {
             return;
         }
 
-        // 后台批量线程和窗口关闭收口都可能触发 FlushAsync。
-        // 这里用写入门闸把“最终提交”串行化，避免两个调用同时复用底层连接。
-        await _flushGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        // Called under the flush gate. A failed write puts the batch back in front of newer
+        // records, so the next flush writes it again instead of losing it.
         try {
             await _repository.AddRecordsAsync(batch, cancellationToken).ConfigureAwait(false);
-
-            if (runPostFlushAction && _postFlushAction is not null) {
-                await _postFlushAction(cancellationToken).ConfigureAwait(false);
-            }
         }
-        finally {
-            _flushGate.Release();
+        catch {
+            lock (_sync) {
+                _buffer.InsertRange(0, batch);
+            }
+
+            throw;
+        }
+
+        if (runPostFlushAction && _postFlushAction is not null) {
+            await _postFlushAction(cancellationToken).ConfigureAwait(false);
         }
     }
 }

@@ -140,12 +140,17 @@ public sealed class FileIngressQueueManager
             IEnumerable<string> nested;
             try
             {
-                nested = Directory.EnumerateFiles(trimmed, "*", SearchOption.AllDirectories);
+                // Subfolders that cannot be read are skipped, so the rest of the drop is still
+                // queued; hidden and system files are listed as before.
+                nested = Directory.EnumerateFiles(
+                    trimmed,
+                    "*",
+                    new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
             }
             catch
             {
-                // Only errors raised when starting the enumeration are caught here; errors while
-                // iterating the folder propagate.
+                // Only errors raised when starting the enumeration are caught here; other errors
+                // while iterating the folder propagate.
                 continue;
             }
 

@@ -635,7 +635,8 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
         HashSet<string>? selectedPathSet)
     {
         HashCalculationSettingsSnapshot settings = _settingsProvider.Load();
-        var historySession = new CalculationHistorySession(settings);
+        // The session is disposed when the run ends, which stops its history writer's worker.
+        using var historySession = new CalculationHistorySession(settings);
         // Row updates from a previous run are discarded before the new token source and session
         // are created.
         ClearPendingCalculationUiUpdates();
