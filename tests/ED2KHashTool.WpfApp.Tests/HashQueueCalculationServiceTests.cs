@@ -44,20 +44,43 @@ public sealed class HashQueueCalculationServiceTests : IDisposable
         Assert.False(item.HasResult);
     }
 
+    [Fact]
+    public async Task CancelAfterTheHashIsDoneKeepsTheFileFinishedAndCountedOnce()
+    {
+        var settings = new HashCalculationSettingsSnapshot { HistoryRecordingEnabled = true };
+        var path = Path.Combine(_directory, "abc.txt");
+        File.WriteAllText(path, "abc");
+        var item = CreateItem(path, 3);
+        using var cancellation = new CancellationTokenSource();
+        var running = 0;
+
+        // The run is cancelled as the finished file is reported, before its history record is queued.
+        Assert.True(await CalculateAsync(item, settings, new CalculationHistorySession(settings),
+            (delta, _, _, _) => running += delta, (_, _, _) => cancellation.Cancel(), cancellation.Token));
+        Assert.Equal(0, running);
+        Assert.False(item.TryReserveForCalculation());
+    }
+
     private static HashQueueCoreItem CreateItem(string path, long size)
         => new(path, Path.GetFileName(path), size, File.GetLastWriteTimeUtc(path), 0);
 
-    private static Task<bool> CalculateAsync(HashQueueCoreItem item, HashCalculationSettingsSnapshot settings, CalculationHistorySession session)
+    private static Task<bool> CalculateAsync(
+        HashQueueCoreItem item,
+        HashCalculationSettingsSnapshot settings,
+        CalculationHistorySession session,
+        Action<int, int, int, int>? adjustQueueMetrics = null,
+        Action<string, long, bool>? completeTaskbarProgress = null,
+        CancellationToken cancellationToken = default)
         => new HashQueueCalculationService().CalculateSingleFileAsync(
             item,
             settings,
             session,
-            (_, _, _, _) => { },
+            adjustQueueMetrics ?? ((_, _, _, _) => { }),
             () => { },
             (_, _) => { },
             (_, _, _) => { },
-            (_, _, _) => { },
+            completeTaskbarProgress ?? ((_, _, _) => { }),
             _ => Task.CompletedTask,
             (_, _) => { },
-            CancellationToken.None);
+            cancellationToken);
 }

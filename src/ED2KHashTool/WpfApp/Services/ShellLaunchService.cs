@@ -65,9 +65,9 @@ public sealed class ShellLaunchService
                 return true;
             }
 
-            // For a missing file or a directory path, its parent folder is opened if it exists; a
-            // path with no parent yields false.
-            var directory = Path.GetDirectoryName(normalized);
+            // An existing directory is opened itself. For a missing file its parent folder is
+            // opened if it exists; a path with no parent yields false.
+            var directory = Directory.Exists(normalized) ? normalized : Path.GetDirectoryName(normalized);
             if (string.IsNullOrWhiteSpace(directory) || !Directory.Exists(directory))
             {
                 return false;

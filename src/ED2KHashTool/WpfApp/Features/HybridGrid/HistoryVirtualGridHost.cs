@@ -104,7 +104,14 @@ public sealed class HistoryVirtualGridHost : WindowsFormsHost
         _contextMenu.Opening += ContextMenu_Opening;
         _grid.ContextMenuStrip = _contextMenu;
 
-        ThemePaletteService.Instance.ThemeChanged += ThemePaletteService_ThemeChanged;
+        // The shared theme service holds this host only while it is loaded, so the grid of a
+        // discarded page can be collected. A theme changed meanwhile is applied on load.
+        Loaded += (_, _) =>
+        {
+            ThemePaletteService.Instance.ThemeChanged += ThemePaletteService_ThemeChanged;
+            ThemePaletteService_ThemeChanged();
+        };
+        Unloaded += (_, _) => ThemePaletteService.Instance.ThemeChanged -= ThemePaletteService_ThemeChanged;
     }
 
     public void Bind(HistoryPageViewModel viewModel)

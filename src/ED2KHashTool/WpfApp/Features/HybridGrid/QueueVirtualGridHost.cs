@@ -105,7 +105,30 @@ public sealed class QueueVirtualGridHost : WindowsFormsHost
         _contextMenu.Opening += ContextMenu_Opening;
         _grid.ContextMenuStrip = _contextMenu;
 
-        ThemePaletteService.Instance.ThemeChanged += ThemePaletteService_ThemeChanged;
+        // The shared theme service and view model hold this host only while it is loaded, so the
+        // grid of a discarded page can be collected. A theme changed meanwhile is applied on load,
+        // and the page's Loaded binds the view model again.
+        Loaded += (_, _) =>
+        {
+            ThemePaletteService.Instance.ThemeChanged += ThemePaletteService_ThemeChanged;
+            ThemePaletteService_ThemeChanged();
+        };
+        Unloaded += QueueVirtualGridHost_Unloaded;
+    }
+
+    private void QueueVirtualGridHost_Unloaded(object sender, System.Windows.RoutedEventArgs e)
+    {
+        ThemePaletteService.Instance.ThemeChanged -= ThemePaletteService_ThemeChanged;
+        if (_viewModel is null)
+        {
+            return;
+        }
+
+        _viewModel.PropertyChanged -= ViewModel_PropertyChanged;
+        _viewModel.QueueGridInvalidated -= ViewModel_QueueGridInvalidated;
+        _viewModel.QueueRowsInvalidated -= ViewModel_QueueRowsInvalidated;
+        _viewModel.QueueSelectionInvalidated -= ViewModel_QueueSelectionInvalidated;
+        _viewModel = null;
     }
 
     /// <summary>

@@ -165,9 +165,9 @@ public sealed class HashQueueCalculationService
                 completedAt,
                 watch.ElapsedMilliseconds,
                 speedMbPerSecond);
-            // The history record is written only after the row is already updated, so a
-            // cancellation here is caught below even though the item is marked finished.
-            await historySession.EnqueueAsync(historyRecord, cancellationToken);
+            // The item is already finished and counted, so a cancellation from here on does not
+            // reach the handler below; the record is kept and the queue stops at the next file.
+            await historySession.EnqueueAsync(historyRecord, CancellationToken.None);
             return true;
         }
         catch (OperationCanceledException)

@@ -20,6 +20,7 @@ public sealed class TaskbarProgressTracker
     private bool _isPaused;
     private long _lastUiUpdateAt;
     private int _refreshPending;
+    private int _forcedRefreshRequested;
 
     public event Action<TaskbarProgressSnapshot>? SnapshotChanged;
 
@@ -190,7 +191,13 @@ public sealed class TaskbarProgressTracker
             return;
         }
 
-        // If another thread is already publishing, this call is skipped rather than queued.
+        // If another thread is already publishing, this call is skipped rather than queued. A
+        // forced call leaves a request first, so that thread publishes once more when it is done.
+        if (force)
+        {
+            Interlocked.Exchange(ref _forcedRefreshRequested, 1);
+        }
+
         if (Interlocked.Exchange(ref _refreshPending, 1) == 1)
         {
             return;
@@ -199,6 +206,8 @@ public sealed class TaskbarProgressTracker
         TaskbarProgressSnapshot snapshot;
         lock (_sync)
         {
+            // The snapshot built here answers every forced request made before this point.
+            Interlocked.Exchange(ref _forcedRefreshRequested, 0);
             snapshot = BuildSnapshotLocked();
         }
 
@@ -212,6 +221,11 @@ public sealed class TaskbarProgressTracker
         finally
         {
             Interlocked.Exchange(ref _refreshPending, 0);
+        }
+
+        if (Volatile.Read(ref _forcedRefreshRequested) == 1)
+        {
+            PublishSnapshot(force: true);
         }
     }
 }

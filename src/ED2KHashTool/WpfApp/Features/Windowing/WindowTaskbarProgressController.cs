@@ -52,6 +52,9 @@ public sealed class WindowTaskbarProgressController
     {
         TaskbarProgressSnapshot snapshot;
 
+        // The pending flag is cleared before the snapshot is read, so an off-thread Apply that
+        // stores a newer snapshot after this read queues another call for it.
+        Interlocked.Exchange(ref _refreshPending, 0);
         lock (_sync)
         {
             snapshot = _latestSnapshot;
@@ -69,16 +72,12 @@ public sealed class WindowTaskbarProgressController
             !progressCrossedCompletion &&
             (now - _lastUiUpdateAt) < MinUiUpdateIntervalMs)
         {
-            // The pending flag is cleared even when skipping, otherwise no further off-thread
-            // update could be queued.
-            Interlocked.Exchange(ref _refreshPending, 0);
             return;
         }
 
         ApplyCore(snapshot);
         _lastAppliedSnapshot = snapshot;
         _lastUiUpdateAt = now;
-        Interlocked.Exchange(ref _refreshPending, 0);
     }
 
     private void ApplyCore(TaskbarProgressSnapshot snapshot)

@@ -43,7 +43,7 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
     private readonly AsyncPauseController _pauseController = new();
     private readonly ShellLaunchService _shellLaunchService = new();
     private readonly object _allFilesSync = new();
-    private readonly ConcurrentQueue<HashQueueCoreItem> _pendingIngressItems = new();
+    private ConcurrentQueue<HashQueueCoreItem> _pendingIngressItems = new();
     private ConcurrentQueue<int> _pendingCalculationRowUpdates = new();
     private ConcurrentDictionary<int, byte> _pendingCalculationRowIndexSet = new();
     private readonly List<HashQueueCoreItem> _allFiles = [];
@@ -402,15 +402,14 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
     private void ClearFiles()
     {
         // Cancel and bump the id first, so an import still in flight treats its completion as
-        // stale. Then drop everything queued for append.
+        // stale. Then drop everything queued for append. The operation count and the worker flag
+        // are left to the import's finally and the worker's own exit, which still run.
         _ingressCancellationTokenSource?.Cancel();
         _ingressCancellationTokenSource?.Dispose();
         _ingressCancellationTokenSource = null;
         Interlocked.Increment(ref _activeIngressOperationId);
         _ingressUiFlushTimer?.Stop();
-        _activeIngressOperationCount = 0;
         _ingressUiSchedulePending = 0;
-        _ingressAppendWorkerRunning = 0;
         ClearPendingIngressItems();
         _pendingVisibleRefreshCount = 0;
         _lastQueueSnapshotAtTick = 0;
@@ -1348,10 +1347,17 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
         Interlocked.Add(ref _pendingIngressItemCount, batch.Count);
     }
 
-    private void AppendPendingIngressBatch(List<HashQueueCoreItem> batch)
+    private bool AppendPendingIngressBatch(List<HashQueueCoreItem> batch, ConcurrentQueue<HashQueueCoreItem> sourceQueue)
     {
         lock (_allFilesSync)
         {
+            // ClearFiles replaces the queue before it empties _allFiles under this lock, so a batch
+            // taken from the old queue is dropped instead of coming back after the clear.
+            if (!ReferenceEquals(sourceQueue, _pendingIngressItems))
+            {
+                return false;
+            }
+
             foreach (HashQueueCoreItem item in batch)
             {
                 // RowIndex is assigned under the lock as the append position, which keeps it equal
@@ -1361,6 +1367,8 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
                 TrackQueueItem(item);
             }
         }
+
+        return true;
     }
 
     private void ClearPendingCalculationUiUpdates()
@@ -1816,8 +1824,9 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
                     await Task.Delay(12).ConfigureAwait(false);
                 }
 
+                ConcurrentQueue<HashQueueCoreItem> pendingItems = _pendingIngressItems;
                 batch.Clear();
-                while (batch.Count < batchSize && _pendingIngressItems.TryDequeue(out HashQueueCoreItem? item))
+                while (batch.Count < batchSize && pendingItems.TryDequeue(out HashQueueCoreItem? item))
                 {
                     Interlocked.Decrement(ref _pendingIngressItemCount);
                     batch.Add(item);
@@ -1837,7 +1846,11 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
                     continue;
                 }
 
-                AppendPendingIngressBatch(batch);
+                if (!AppendPendingIngressBatch(batch, pendingItems))
+                {
+                    continue;
+                }
+
                 Interlocked.Add(ref _pendingVisibleRefreshCount, batch.Count);
                 // Files that arrive during a run are registered with the taskbar tracker so
                 // overall progress includes them. BeginSession only saw the queue as it was when
@@ -1872,11 +1885,13 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
 
     private void ClearPendingIngressItems()
     {
-        while (_pendingIngressItems.TryDequeue(out _))
+        // Each item drained from the replaced queue is counted off, as the worker counts off what it
+        // takes, so the count stays right while the worker is still running.
+        ConcurrentQueue<HashQueueCoreItem> clearedItems = Interlocked.Exchange(ref _pendingIngressItems, new ConcurrentQueue<HashQueueCoreItem>());
+        while (clearedItems.TryDequeue(out _))
         {
+            Interlocked.Decrement(ref _pendingIngressItemCount);
         }
-
-        Interlocked.Exchange(ref _pendingIngressItemCount, 0);
     }
 
     private HashQueueCoreItem[] GetAllFilesSnapshot()

@@ -13,7 +13,9 @@ public partial class LogPage : Page
     /// <summary>
     /// 当前页面绑定的日志页状态对象。
     /// </summary>
-    private readonly LogPageViewModel _viewModel;
+    private LogPageViewModel _viewModel;
+
+    private bool _isUnloaded;
 
     /// <summary>
     /// 当前页面关联的日志页状态对象。
@@ -25,7 +27,26 @@ public partial class LogPage : Page
         _viewModel = new LogPageViewModel();
         DataContext = _viewModel;
         _viewModel.ScrollToLatestRequested += OnScrollToLatestRequested;
+        Loaded += OnLoaded;
         Unloaded += OnUnloaded;
+    }
+
+    /// <summary>
+    /// 同一页面实例再次显示时，换上新的日志页状态对象并重新绑定滚动请求。
+    /// </summary>
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        // The first load keeps the view model made in the constructor; the one disposed at Unloaded
+        // cannot be used again.
+        if (!_isUnloaded)
+        {
+            return;
+        }
+
+        _isUnloaded = false;
+        _viewModel = new LogPageViewModel();
+        DataContext = _viewModel;
+        _viewModel.ScrollToLatestRequested += OnScrollToLatestRequested;
     }
 
     /// <summary>
@@ -36,6 +57,7 @@ public partial class LogPage : Page
         // Detached before Dispose so no scroll request reaches this page afterwards.
         _viewModel.ScrollToLatestRequested -= OnScrollToLatestRequested;
         _viewModel.Dispose();
+        _isUnloaded = true;
     }
 
     /// <summary>

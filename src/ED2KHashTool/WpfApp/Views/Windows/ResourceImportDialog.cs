@@ -103,6 +103,7 @@ public partial class ResourceImportDialog : FluentWindow
 
         // A new pick replaces the earlier file set. Cancelling the picker keeps the earlier set.
         _fileSources.Clear();
+        var unreadableCount = 0;
         foreach (var fileName in openFileDialog.FileNames)
         {
             try
@@ -115,12 +116,15 @@ public partial class ResourceImportDialog : FluentWindow
             }
             catch
             {
+                // A file that cannot be read is left out, and the summary says how many were.
+                unreadableCount++;
             }
         }
 
-        FileSummaryTextBlock.Text = _fileSources.Count == 0
+        FileSummaryTextBlock.Text = (_fileSources.Count == 0
             ? "尚未选择文件"
-            : $"已选择 {_fileSources.Count} 个文本文件";
+            : $"已选择 {_fileSources.Count} 个文本文件")
+            + (unreadableCount > 0 ? $"，{unreadableCount} 个文件无法读取" : string.Empty);
     }
 
     private void ConfirmButton_OnClick(object sender, RoutedEventArgs e)
