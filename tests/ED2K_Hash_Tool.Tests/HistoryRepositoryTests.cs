@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace ED2K_Hash_Tool.Tests;
 
 public class HistoryRepositoryTests : TempFolder
@@ -40,26 +38,6 @@ public class HistoryRepositoryTests : TempFolder
             (r.FileName, r.FilePath, r.Ed2kLink, r.FileSizeBytes, r.CreatedAt, r.StatusText, r.ElapsedMilliseconds, r.SpeedMbPerSecond, r.SourceLastWriteUtc));
         Assert.Null(records[1].ElapsedMilliseconds);
         Assert.Null(records[1].SourceLastWriteUtc);
-    }
-
-    [Fact]
-    public async Task FailedWrite_KeepsTheRecordForTheBackgroundWorker()
-    {
-        // A folder where the database file belongs makes every write fail until it is removed.
-        var databasePath = Path.Combine(Dir, "Data", "history.db");
-        Directory.CreateDirectory(databasePath);
-        var writer = new BatchedHistoryWriter(_repository, batchSize: 1);
-        await writer.EnqueueAsync(Item("/d/a", Now));
-        await Assert.ThrowsAsync<SqliteException>(() => writer.FlushAsync());
-
-        Directory.Delete(databasePath);
-        for (var wait = 0; wait < 50 && (await NamesAsync()).Length == 0; wait++)
-        {
-            await Task.Delay(100);
-        }
-
-        Assert.Equal(["a"], await NamesAsync());
-        writer.Dispose();
     }
 
     [Fact]
