@@ -130,7 +130,7 @@ public sealed class BatchedHistoryWriter : IDisposable {
     }
 
     private async Task FlushPendingBufferAsync(CancellationToken cancellationToken, bool runPostFlushAction) {
-        // 后台批量线程和窗口关闭收口都可能触发 FlushAsync。
+        // 后台批量线程和 FlushAsync 都会进入这里。
         // 这里用写入门闸把“取出缓冲区 + 最终提交”串行化，避免两个调用同时复用底层连接，
         // 也让缓冲区为空的 FlushAsync 等到 worker 已取走的批次提交后才返回。
         await _flushGate.WaitAsync(cancellationToken).ConfigureAwait(false);

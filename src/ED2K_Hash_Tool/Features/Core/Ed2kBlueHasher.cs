@@ -40,7 +40,7 @@ public sealed class Ed2kBlueHasher {
     /// they can be hashed chunk-parallel.
     /// </summary>
     private const long ParallelChunkHashThresholdBytes = 1024L * 1024L * 1024L;
-    private const int MaxReadBlockSize = 1024 * 1024;
+    private const int DefaultReadBlockSize = 1024 * 1024;
     private const int LargeReadBlockSize = 4 * 1024 * 1024;
     private const int MediumReadBlockSize = 256 * 1024;
     private const int SmallReadBlockSize = 64 * 1024;
@@ -275,8 +275,8 @@ public sealed class Ed2kBlueHasher {
                 // above int.MaxValue.
                 var chunkOffset = chunkIndex * (long)ChunkSize;
                 var chunkLength = (int)Math.Min(ChunkSize, fileLength - chunkOffset);
-                // Each active worker holds a whole chunk in memory, so 8 workers hold about 77.8
-                // MB at once.
+                // Each active worker holds a whole chunk in memory, so 8 workers hold at least
+                // 77.8 MB at once.
                 var chunkBuffer = ArrayPool<byte>.Shared.Rent(chunkLength);
                 try {
                     var totalRead = 0;
@@ -437,7 +437,7 @@ public sealed class Ed2kBlueHasher {
             return LargeReadBlockSize;
         }
 
-        return MaxReadBlockSize;
+        return DefaultReadBlockSize;
     }
 
     private static int GetFileStreamBufferSize(long fileLength) {

@@ -1,8 +1,8 @@
 namespace ED2K_Hash_Tool.Features.Core;
 
 /// <summary>
-/// 单条导出数据（从历史记录转换而来）。
-/// 在 App Service 层构建，传给 CsvExporter 渲染 CSV。
+/// 单条导出数据（从队列项或历史记录转换而来）。
+/// 在 App 层构建，传给 ExportFileWriter.WriteCsv 写出 CSV。
 /// 说明：这是导出适配用的内部 DTO，不承载历史记录查询真实 DTO 的规则含义，
 /// 但对“导出哪些历史记录”仍然受查询服务结果影响。
 /// </summary>
@@ -16,7 +16,7 @@ public sealed class ExportRowData {
     /// <summary>文件完整路径。</summary>
     public required string FilePath { get; init; }
 
-    /// <summary>文件大小（字节）。用于计算耗时/速度时也参考此值。</summary>
+    /// <summary>文件大小（字节）。</summary>
     public required long FileSizeBytes { get; init; }
 
     /// <summary>计算耗时（毫秒），null 表示无记录。</summary>
@@ -25,7 +25,7 @@ public sealed class ExportRowData {
     /// <summary>计算速度（MB/s），null 表示无记录或耗时为 0。</summary>
     public double? SpeedMbPerSecond { get; init; }
 
-    /// <summary>中文状态文本：已计算 / 读取失败 / 导出失败 / 计算中 / 等待计算 / 已取消。</summary>
+    /// <summary>中文状态文本：完成 / 待计算 / 计算中 / 已取消 / 已跳过(历史重复) / 失败: 原因。</summary>
     public string StatusText { get; init; } = string.Empty;
 
     /// <summary>完成时间，null 表示未完成。</summary>

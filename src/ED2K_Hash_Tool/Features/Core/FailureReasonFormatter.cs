@@ -6,13 +6,13 @@ namespace ED2K_Hash_Tool.Features.Core;
 /// <summary>
 /// 统一收口计算失败与导出失败的原因文案。
 ///
-/// 关键约束：<see cref="MainWindow.Results"/> 只应保留“计算失败”，<see cref="MainWindow.ExportFailures"/> 只应保留“导出失败”。
-/// 这里不能把导出失败回写到计算结果区，否则 UI 上会把“可继续导出”与“需要重算”混成一类。
+/// 关键约束：队列项的状态只应写入“计算失败”，导出结果的提示只应写入“导出失败”。
+/// 这里不能把导出失败回写到队列项，否则 UI 上会把“可继续导出”与“需要重算”混成一类。
 /// </summary>
 /// <remarks>
 /// 调整这里的文案分类时，要同时确认对应记录会落到正确的 UI 区域：
-/// - 计算失败 -> Results；
-/// - 导出失败 -> ExportFailures；
+/// - 计算失败 -> 队列项状态；
+/// - 导出失败 -> 导出结果提示；
 /// - 停止/取消 -> UI 自己处理，不应把原因收口到这里。
 /// </remarks>
 public static class FailureReasonFormatter {

@@ -141,7 +141,7 @@ public sealed class FileIngressQueueManager
             try
             {
                 // Subfolders that cannot be read are skipped, so the rest of the drop is still
-                // queued; hidden and system files are listed as before.
+                // queued; hidden and system files are listed too.
                 nested = Directory.EnumerateFiles(
                     trimmed,
                     "*",

@@ -63,7 +63,7 @@ public static class HashTailModifier
         for (var i = 0; i < payloadLength; i++)
         {
             var readByte = stream.ReadByte();
-            if (readByte < 0 || (byte)readByte != payloadByte)
+            if (readByte < 0 || readByte != payloadByte)
             {
                 failureReason = "文件已被外部修改，无法安全还原。";
                 return false;
