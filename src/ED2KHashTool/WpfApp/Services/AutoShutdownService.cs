@@ -53,13 +53,13 @@ public sealed class AutoShutdownService
                 CreateNoWindow = true
             });
 
-            var keep = await _dialogService.ShowConfirmationAsync(
+            var continueShutdown = await _dialogService.ShowConfirmationAsync(
                 "自动关机倒计时",
                 $"计算完成（成功 {successCount}，失败 {failureCount}）。\n系统将在 {countdownSeconds} 秒后关机。\n点击【取消】可撤销关机。",
                 "继续关机",
                 "取消关机");
 
-            if (!keep)
+            if (!continueShutdown)
             {
                 // "/a" aborts the pending system shutdown started above.
                 Process.Start(new ProcessStartInfo("shutdown", "/a")

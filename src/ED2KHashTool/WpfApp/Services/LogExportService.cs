@@ -33,8 +33,7 @@ public sealed class LogExportService
         };
 
         // 弹出文件选择窗口
-        var isChosen = dialog.ShowDialog();
-        if (isChosen != true)
+        if (dialog.ShowDialog() != true)
         {
             // Cancelling the dialog counts as cancelled, not failed, with an empty message so the
             // caller can stay silent.

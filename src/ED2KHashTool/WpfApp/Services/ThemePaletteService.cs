@@ -90,7 +90,7 @@ public sealed class ThemePaletteService
         }
 
         var collection = resources.MergedDictionaries;
-        var paletteUri = theme == ApplicationTheme.Light
+        var palettePath = theme == ApplicationTheme.Light
             ? LightPalettePath
             : DarkPalettePath;
 
@@ -115,7 +115,7 @@ public sealed class ThemePaletteService
         // Added at the end so its keys override earlier merged dictionaries.
         collection.Insert(collection.Count, new ResourceDictionary
         {
-            Source = new Uri(paletteUri, UriKind.Relative)
+            Source = new Uri(palettePath, UriKind.Relative)
         });
     }
 

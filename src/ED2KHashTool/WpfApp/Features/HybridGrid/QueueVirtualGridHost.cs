@@ -211,11 +211,11 @@ public sealed class QueueVirtualGridHost : WindowsFormsHost
 
         // FirstDisplayedScrollingRowIndex is -1 when no row is shown; in that case every in-range
         // row is invalidated, since the visible window is unknown.
-        var firstResultId = _grid.FirstDisplayedScrollingRowIndex;
-        var displayedRowCount = firstResultId >= 0 ? _grid.DisplayedRowCount(includePartialRow: true) : 0;
+        var firstDisplayedRowIndex = _grid.FirstDisplayedScrollingRowIndex;
+        var displayedRowCount = firstDisplayedRowIndex >= 0 ? _grid.DisplayedRowCount(includePartialRow: true) : 0;
         // Example: first visible row 10 with 5 rows shown, counting a partial one, gives a last
         // row of 14, so only rows 10 to 14 are repainted.
-        var lastResultId = displayedRowCount > 0 ? firstResultId + displayedRowCount - 1 : -1;
+        var lastDisplayedRowIndex = displayedRowCount > 0 ? firstDisplayedRowIndex + displayedRowCount - 1 : -1;
 
         // Distinct keeps a row listed twice from being invalidated twice.
         foreach (var rowIndex in rowIndexes.Distinct())
@@ -225,7 +225,7 @@ public sealed class QueueVirtualGridHost : WindowsFormsHost
                 continue;
             }
 
-            if (firstResultId < 0 || (rowIndex >= firstResultId && rowIndex <= lastResultId))
+            if (firstDisplayedRowIndex < 0 || (rowIndex >= firstDisplayedRowIndex && rowIndex <= lastDisplayedRowIndex))
             {
                 _grid.InvalidateRow(rowIndex);
             }

@@ -621,7 +621,7 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
                 GetDynamicModeParallelism(settings),
                 settings,
                 historySession,
-                pathSet is null ? (Func<HashQueueCoreItem, bool>)(_ => true) : item => pathSet.Contains(item.FilePath),
+                pathSet is null ? _ => true : item => pathSet.Contains(item.FilePath),
                 cancellationToken),
             null);
     }
@@ -636,8 +636,7 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
         HashCalculationSettingsSnapshot settings = _settingsProvider.Load();
         // The session is disposed when the run ends, which stops its history writer's worker.
         using var historySession = new CalculationHistorySession(settings);
-        // Row updates from a previous run are discarded before the new token source and session
-        // are created.
+        // Row updates from a previous run are discarded before the new token source is created.
         ClearPendingCalculationUiUpdates();
         _calculationCancellationTokenSource = new CancellationTokenSource();
         _pauseController.Resume();
@@ -1295,19 +1294,17 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
             return;
         }
 
-        var dequeuedCount = 0;
         int batchLimit = GetCalculationUiUpdatesPerTick();
         List<int> dirtyRows = new(Math.Min(batchLimit, 64));
         // At most 512 rows are handled per tick, and ticks come every 8 ms; the rest wait for
         // later ticks. Negative indexes belong to items not yet appended; they are discarded and
         // do not count toward the limit.
-        while (dequeuedCount < batchLimit && _pendingCalculationRowUpdates.TryDequeue(out int rowIndex))
+        while (dirtyRows.Count < batchLimit && _pendingCalculationRowUpdates.TryDequeue(out int rowIndex))
         {
             _pendingCalculationRowIndexSet.TryRemove(rowIndex, out _);
             if (rowIndex >= 0)
             {
                 dirtyRows.Add(rowIndex);
-                dequeuedCount++;
             }
         }
 
@@ -1317,7 +1314,7 @@ public sealed partial class HashCalculatorPageViewModel : ObservableObject
             NotifyQueueActionCommandsChanged();
         }
 
-        if (dequeuedCount > 0)
+        if (dirtyRows.Count > 0)
         {
             NotifyQueueRowsInvalidated(dirtyRows);
         }

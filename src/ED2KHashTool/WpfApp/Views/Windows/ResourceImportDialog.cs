@@ -171,8 +171,7 @@ public partial class ResourceImportDialog : FluentWindow
 
         SubsetComboBox.ItemsSource = subsetOptions;
 
-        var effectiveSubsetName = ResolveInitialSubsetName(subsetOptions, subsetName);
-        SetComboBoxText(SubsetComboBox, effectiveSubsetName);
+        SetComboBoxText(SubsetComboBox, ResolveInitialSubsetName(subsetOptions, subsetName));
     }
 
     private void BoardComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)

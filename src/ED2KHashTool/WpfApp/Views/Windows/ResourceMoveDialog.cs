@@ -88,24 +88,24 @@ public partial class ResourceMoveDialog : FluentWindow
     {
         // The typed subset text is captured before the list is cleared and restored afterwards, so
         // it survives a change of board.
-        var keyword = SubsetComboBox?.Text?.Trim() ?? SubsetName.Trim();
+        var typedSubsetName = SubsetComboBox?.Text?.Trim() ?? SubsetName.Trim();
         SubsetOptions.Clear();
         // Names are de-duplicated and sorted case-insensitively.
-        foreach (var item in _allSubsets
+        foreach (var subsetName in _allSubsets
                      .Where(item => item.BoardId.GetValueOrDefault() == boardId)
                      .Select(item => item.Name)
                      .Distinct(StringComparer.OrdinalIgnoreCase)
-                     .OrderBy(item => item, StringComparer.OrdinalIgnoreCase))
+                     .OrderBy(name => name, StringComparer.OrdinalIgnoreCase))
         {
-            SubsetOptions.Add(item);
+            SubsetOptions.Add(subsetName);
         }
 
         if (SubsetComboBox is not null)
         {
-            SubsetComboBox.Text = keyword;
+            SubsetComboBox.Text = typedSubsetName;
         }
 
-        SubsetName = keyword;
+        SubsetName = typedSubsetName;
     }
 }
 
