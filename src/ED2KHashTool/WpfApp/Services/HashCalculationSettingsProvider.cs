@@ -116,8 +116,7 @@ public sealed class HashCalculationSettingsProvider
         long unitMultiplier;
         string numericText;
 
-        // Two-letter units are checked before one-letter units. Otherwise "1GB" would match "B"
-        // and fail to parse.
+        // Only GB, G, MB and M units are accepted; anything else falls back to the default.
         if (normalized.EndsWith("GB", StringComparison.Ordinal))
         {
             unitMultiplier = 1024L * 1024L * 1024L;

@@ -3,7 +3,7 @@ using ED2K_Hash_Tool.Features.Core;
 namespace ED2KHashTool.WpfApp.Services;
 
 /// <summary>
-/// 对 ED2K-Hash-Tool.Features.Core 的尾部追加修复与恢复能力做最小封装。
+/// 对 ED2K_Hash_Tool.Features.Core 的尾部追加修复与恢复能力做最小封装。
 /// </summary>
 public sealed class HashMutationService
 {

@@ -44,7 +44,7 @@ public sealed class HashQueueCalculationService
             if (reusableRecord is not null && !string.IsNullOrWhiteSpace(reusableRecord.Ed2kLink))
             {
                 ApplySkippedDuplicateResult(item, reusableRecord);
-                // A skipped file adds one to the completed and processed counts without ever
+                // A skipped file adds one to the completed, result and exportable counts without ever
                 // touching the running count, so no decrement is owed.
                 adjustQueueMetrics(0, 1, 1, 1);
                 queueMetricsRefresh();
@@ -191,7 +191,7 @@ public sealed class HashQueueCalculationService
             item.CompletedAt = DateTime.Now;
             item.IsRunning = false;
             item.MarkCalculationFinished();
-            // A failure still counts as processed, but not as completed, and the reservation stays
+            // A failure still counts as exportable, but not as completed, and the reservation stays
             // finished so the file is not retried automatically.
             adjustQueueMetrics(-1, 0, 0, 1);
             queueMetricsRefresh();

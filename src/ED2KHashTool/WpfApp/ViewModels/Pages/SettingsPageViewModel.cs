@@ -693,7 +693,7 @@ public sealed partial class SettingsPageViewModel : ObservableObject
     {
         var normalized = CoerceWholeNumber(value, fallback, minimum).ToString();
         // The text is assigned only when the normalized string differs. This avoids a change
-        // notification, and so a save, when the slider reports the same whole number.
+        // notification, and so a save, when the bound control reports the same whole number.
         if (!string.Equals(currentText, normalized, StringComparison.Ordinal))
         {
             assign(normalized);

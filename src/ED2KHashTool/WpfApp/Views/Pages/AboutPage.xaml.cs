@@ -12,7 +12,7 @@ namespace ED2KHashTool.WpfApp.Views.Pages;
 public partial class AboutPage : Page
 {
     /// <summary>
-    /// 当前页面关联的关于页状态对象。
+    /// 初始化页面并关联关于页状态对象。
     /// </summary>
     public AboutPage()
     {

@@ -19,7 +19,7 @@ public partial class HashCalculatorPage : Page
         (HashCalculatorPageViewModel)DataContext;
 
     /// <summary>
-    /// 当前页面关联的哈希计算页状态对象。
+    /// 初始化页面并关联哈希计算页状态对象。
     /// 运行时复用全局单例避免页面切换丢失进度。
     /// </summary>
     public HashCalculatorPage()

@@ -18,7 +18,7 @@ public partial class HistoryPage : Page
         (HistoryPageViewModel)DataContext;
 
     /// <summary>
-    /// 当前页面关联的历史记录页状态对象。
+    /// 初始化页面并关联历史记录页状态对象。
     /// 同时挂载虚拟化网格宿主。
     /// </summary>
     public HistoryPage()

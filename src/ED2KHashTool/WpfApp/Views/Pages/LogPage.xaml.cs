@@ -18,7 +18,7 @@ public partial class LogPage : Page
     private bool _isUnloaded;
 
     /// <summary>
-    /// 当前页面关联的日志页状态对象。
+    /// 初始化页面并关联日志页状态对象。
     /// 并将滚动请求转发到日志输出框。
     /// </summary>
     public LogPage()

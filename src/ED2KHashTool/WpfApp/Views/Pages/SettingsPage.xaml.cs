@@ -16,7 +16,7 @@ public partial class SettingsPage : Page
     private readonly SettingsPageViewModel _viewModel;
 
     /// <summary>
-    /// 当前页面关联的软件设置页状态对象。
+    /// 初始化页面并关联软件设置页状态对象。
     /// </summary>
     public SettingsPage()
     {

@@ -6,7 +6,7 @@ using ED2KHashTool.WpfApp.Models.ResourceManager;
 
 namespace ED2KHashTool.WpfApp.Views.Windows;
 
-/// <summary>录入资源子集名称与所属版本的轻量弹窗。</summary>
+/// <summary>录入资源子集名称与所属板块的轻量弹窗。</summary>
 public partial class ResourceSubsetDialog : FluentWindow
 {
     /// <summary>初始化弹窗。</summary>
@@ -19,7 +19,7 @@ public partial class ResourceSubsetDialog : FluentWindow
         Loaded += (_, _) => SubsetNameTextBox.Focus();
     }
 
-    /// <summary>获取用户选择的版本标识。</summary>
+    /// <summary>获取用户选择的板块标识。</summary>
     public long SelectedBoardId => BoardComboBox.SelectedValue is long value ? value : 0;
 
     /// <summary>获取用户输入的子集名称。</summary>
