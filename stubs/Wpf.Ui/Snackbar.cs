@@ -33,9 +33,9 @@ public class Snackbar
 
     public void Show()
     {
-        var text = new StackPanel();
-        text.Children.Add(new TextBlock { Text = Title, FontWeight = FontWeights.SemiBold });
-        text.Children.Add(new ContentPresenter { Content = Content });
+        var textPanel = new StackPanel();
+        textPanel.Children.Add(new TextBlock { Text = Title, FontWeight = FontWeights.SemiBold });
+        textPanel.Children.Add(new ContentPresenter { Content = Content });
         var row = new DockPanel();
         if (Icon is not null)
         {
@@ -43,7 +43,7 @@ public class Snackbar
             row.Children.Add(Icon);
         }
 
-        row.Children.Add(text);
+        row.Children.Add(textPanel);
         if (IsCloseButtonEnabled)
         {
             var closeButton = new System.Windows.Controls.Button { Content = "\u00D7", Margin = new Thickness(8, 0, 0, 0) };
