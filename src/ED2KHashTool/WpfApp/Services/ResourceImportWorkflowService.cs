@@ -1,4 +1,5 @@
 using System.Windows;
+using ED2KHashTool.WpfApp.Models.ResourceManager;
 using ED2KHashTool.WpfApp.Views.Windows;
 
 namespace ED2KHashTool.WpfApp.Services;
@@ -58,20 +59,8 @@ public sealed class ResourceImportWorkflowService
                 return null;
             }
 
-            var result = await _resourceManagerService.ImportAsync(
-                sources,
-                new ED2KHashTool.WpfApp.Models.ResourceManager.Ed2kResourceImportOptions
-                {
-                    BoardName = dialog.EnteredBoardName,
-                    SubsetName = dialog.EnteredSubsetName,
-                    Tags = dialog.EnteredTags,
-                    Note = dialog.EnteredNote,
-                    MarkAsFavorite = dialog.MarkAsFavorite
-                });
-
-            var message = $"导入完成: 新增 {result.ImportedCount} 条，重复 {result.DuplicateCount} 条，无效 {result.InvalidCount} 条。";
+            var message = await ImportDialogSourcesAsync(dialog, sources);
             _logService.Append("成功", $"{callerTitle}添加到资源库成功: {message}");
-            AppSnackbarService.Instance.ShowSuccess("资源库", message, 3);
             return message;
         }
         catch (Exception ex)
@@ -81,5 +70,27 @@ public sealed class ResourceImportWorkflowService
             await _dialogService.ShowErrorAsync("资源库", ex.Message);
             return null;
         }
+    }
+
+    /// <summary>
+    /// Imports the sources with the dialog's board, subset, tags, note and favourite mark, shows the
+    /// summary and returns it.
+    /// </summary>
+    public async Task<string> ImportDialogSourcesAsync(ResourceImportDialog dialog, IReadOnlyList<Ed2kImportSource> sources)
+    {
+        var result = await _resourceManagerService.ImportAsync(
+            sources,
+            new Ed2kResourceImportOptions
+            {
+                BoardName = dialog.EnteredBoardName,
+                SubsetName = dialog.EnteredSubsetName,
+                Tags = dialog.EnteredTags,
+                Note = dialog.EnteredNote,
+                MarkAsFavorite = dialog.MarkAsFavorite
+            });
+
+        var message = $"导入完成: 新增 {result.ImportedCount} 条，重复 {result.DuplicateCount} 条，无效 {result.InvalidCount} 条。";
+        AppSnackbarService.Instance.ShowSuccess("资源库", message, 3);
+        return message;
     }
 }

@@ -26,6 +26,7 @@ public sealed partial class ResourceManagerPageViewModel : ObservableObject
     private const string DialogTitle = "资源管理";
 
     private readonly ResourceManagerService _resourceManagerService = new();
+    private readonly ResourceImportWorkflowService _resourceImportWorkflowService = new();
     private readonly SettingsService _settingsService = new();
     private readonly AppDialogService _dialogService = AppDialogService.Instance;
     private readonly ApplicationLogService _logService = ApplicationLogService.Instance;
@@ -186,22 +187,7 @@ public sealed partial class ResourceManagerPageViewModel : ObservableObject
             return;
         }
 
-        await RunChangeAsync("导入资源", async () =>
-        {
-            var result = await _resourceManagerService.ImportAsync(
-                sources,
-                new Ed2kResourceImportOptions
-                {
-                    BoardName = dialog.EnteredBoardName,
-                    SubsetName = dialog.EnteredSubsetName,
-                    Tags = dialog.EnteredTags,
-                    Note = dialog.EnteredNote,
-                    MarkAsFavorite = dialog.MarkAsFavorite
-                });
-            var message = $"导入完成: 新增 {result.ImportedCount} 条，重复 {result.DuplicateCount} 条，无效 {result.InvalidCount} 条。";
-            AppSnackbarService.Instance.ShowSuccess("资源库", message, 3);
-            return message;
-        });
+        await RunChangeAsync("导入资源", () => _resourceImportWorkflowService.ImportDialogSourcesAsync(dialog, sources));
     }
 
     /// <summary>
