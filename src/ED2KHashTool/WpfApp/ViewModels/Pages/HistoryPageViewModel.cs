@@ -41,7 +41,6 @@ public sealed partial class HistoryPageViewModel : ObservableObject
     /// </summary>
     public HistoryPageViewModel()
     {
-        SizeUnitText = GetSizeUnit(_settingsService.Load().HistorySizeUnit);
         _ = QueryAsync();
     }
 
